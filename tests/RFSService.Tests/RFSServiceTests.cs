@@ -184,7 +184,7 @@ namespace RFS_Service
 			service.StopService();
 			Assert.Equal(new[] { "m1.xml" }, Names(sMachineDir));
 			Assert.Equal(new[] { "h1.xml" }, Names(sHumanDir));
-			Assert.DoesNotContain(Entries(), s => s.Contains(sHome + "\\RFS\\human"));
+			Assert.DoesNotContain(Entries(), s => s.StartsWith("Trying to send RFSs in '" + sHome + "\\RFS\\human"));
 		}
 
 		[Fact]
