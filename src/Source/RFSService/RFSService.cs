@@ -89,7 +89,7 @@ namespace RFS_Service
 			iRetryPeriod = 15;
 			iMaxMachineRFS = 1000;
 
-			StringBuilder sa = new StringBuilder("Starting RFS Service...");
+			StringBuilder log = new StringBuilder("Starting RFS Service...");
 			try
 			{
 				XmlDocument installOptionXmlDoc = new XmlDocument();
@@ -113,20 +113,20 @@ namespace RFS_Service
 				if (sendMode == "Machine" || sendMode == "All")
 				{
 					machineRFSDir = GetRFSDir(rfsConfigXmlDoc, "//Queue[@id='Machine']/XMLpath");
-					sa.AppendFormat("\nThe Machine RFS directory is '{0}'.", machineRFSDir);
+					log.AppendFormat("\nThe Machine RFS directory is '{0}'.", machineRFSDir);
 
 					xmlNode = installOptionXmlDoc.SelectSingleNode("//ComponentConfig/RFSService/MaxMachineRFS");
 					if (xmlNode != null)
 					{
 						iMaxMachineRFS = Convert.ToInt32(xmlNode.InnerText);
 					}
-					sa.AppendFormat("\nThe maximum number of Machine RFSs to be kept is {0}.", iMaxMachineRFS);
+					log.AppendFormat("\nThe maximum number of Machine RFSs to be kept is {0}.", iMaxMachineRFS);
 				}
 
 				if (sendMode == "Human" || sendMode == "All")
 				{
 					humanRFSDir = GetRFSDir(rfsConfigXmlDoc, "//settings/XMLpath");
-					sa.AppendFormat("\nThe Human RFS directory is '{0}'.", humanRFSDir);
+					log.AppendFormat("\nThe Human RFS directory is '{0}'.", humanRFSDir);
 				}
 
 				xmlNode = rfsConfigXmlDoc.SelectSingleNode("//SendOptions/ContactGE/RetryCount");
@@ -145,8 +145,8 @@ namespace RFS_Service
 			{}
 
 			RFSCommon.RefreshRFSCommon();
-			sa.AppendFormat("\nThe polling interval is '{0}' milliseconds.", timer.Interval.ToString());
-			EventLog.WriteEntry(sa.ToString());
+			log.AppendFormat("\nThe polling interval is '{0}' milliseconds.", timer.Interval.ToString());
+			EventLog.WriteEntry(log.ToString());
 			bStarted = true;
 			timer.Enabled = true;
 		}
@@ -204,25 +204,25 @@ namespace RFS_Service
 						&& SendRFSs(humanRFSDir, false)
 						&& bRunForcePoll)
 					{
-						StringBuilder sa = new StringBuilder("Force Poll: ");
+						StringBuilder log = new StringBuilder("Force Poll: ");
 						StringBuilder szMessage = new StringBuilder(1024);
 						uint rc = RFSCommon.ForcePoll(null, null, szMessage);
 						if (rc == 0)
 						{
-							sa.Append(szMessage.ToString());
-							EventLog.WriteEntry(sa.ToString());
+							log.Append(szMessage.ToString());
+							EventLog.WriteEntry(log.ToString());
 						}
 						else
 						{
 							if (szMessage.Length > 0)
 							{
-								sa.Append(szMessage.ToString());
+								log.Append(szMessage.ToString());
 							}
 							else
 							{
-								sa.Append("Error: Internal Error");
+								log.Append("Error: Internal Error");
 							}
-							EventLog.WriteEntry(sa.ToString(), EventLogEntryType.Error, (int) rc);
+							EventLog.WriteEntry(log.ToString(), EventLogEntryType.Error, (int) rc);
 						}
 					}
 				}
